@@ -78,7 +78,8 @@ public static class NetworkProbe
             bool containsPreferred = false;
             foreach (UnicastIPAddressInformation ipInfo in properties.UnicastAddresses)
             {
-                if (ipInfo.Address.ToString() == preferred && preferred != "")
+                if ((ipInfo.Address.ToString() == preferred && preferred != "") ||
+                    (preferred == "" && Private4(ipInfo.Address)))
                     containsPreferred = true;
             }
 
