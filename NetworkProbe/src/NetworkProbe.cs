@@ -8,7 +8,7 @@ using System.Web.Script.Serialization;
 
 public static class NetworkProbe
 {
-    private static bool Private4(IPAddress address)
+    private static bool IsPrivateIPv4(IPAddress address)
     {
         if (address.AddressFamily != AddressFamily.InterNetwork)
             return false;
@@ -32,7 +32,7 @@ public static class NetworkProbe
                     // route, so LocalEndPoint shows the source address that route would use.
                     socket.Connect(new IPEndPoint(IPAddress.Parse(target), 53));
                     IPAddress address = ((IPEndPoint)socket.LocalEndPoint).Address;
-                    if (Private4(address))
+                    if (IsPrivateIPv4(address))
                         return address.ToString();
                 }
             }
@@ -79,7 +79,7 @@ public static class NetworkProbe
             foreach (UnicastIPAddressInformation ipInfo in properties.UnicastAddresses)
             {
                 if ((ipInfo.Address.ToString() == preferred && preferred != "") ||
-                    (preferred == "" && Private4(ipInfo.Address)))
+                    (preferred == "" && IsPrivateIPv4(ipInfo.Address)))
                     containsPreferred = true;
             }
 
@@ -94,7 +94,7 @@ public static class NetworkProbe
                 IPAddress address = ipInfo.Address;
                 // Once preferred is set this no longer fires, so only the first private IPv4 found
                 // is kept.
-                if (preferred == "" && Private4(address))
+                if (preferred == "" && IsPrivateIPv4(address))
                 {
                     preferred = address.ToString();
                     selectedInterface = nic.Name;
